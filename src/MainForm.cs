@@ -76,6 +76,7 @@ namespace Launch
 			this.button1.Name = "button1";
 			this.button1.TabIndex = 0;
 			this.button1.Text = "Exit";
+			this.button1.Click += new System.EventHandler(this.button1_Click);
 			//
 			// MainForm
 			//
@@ -88,6 +89,11 @@ namespace Launch
 			this.Text = "Microsoft Business Solutions–Axapta 3.0 SP3 Demo";
 			this.ResumeLayout(false);
 
+		}
+
+		private void button1_Click(object sender, System.EventArgs e)
+		{
+			this.Close();
 		}
 
 		/// <summary>
@@ -105,7 +111,11 @@ namespace Launch
 			string SAPwd = "<SA_PASSWORD>";
 			string DatabaseName="AXDB";	
 
-			bResult = InstallMSDEInstance(InstanceName,SAPwd);
+			frmWait Wait = new frmWait();
+			Wait.Show();
+			Wait.Refresh();
+			if (CheckForMSDE(InstanceName)==false)
+				bResult = InstallMSDEInstance(InstanceName,SAPwd);
 			// False covers both real failures and exit code 3010, which means a restart is still
 			// needed.
 			if (bResult==false)
@@ -118,7 +128,11 @@ namespace Launch
 			else
 			{
 				System.Windows.Forms.MessageBox.Show("MSDE installed successfully","Microsoft Axapta Setup");
+				if (CopyDatabase(InstanceName) && AttachDatabase(InstanceName, DatabaseName) && InstallAxapta(Application.StartupPath)==false)
+					System.Windows.Forms.MessageBox.Show("An error occured during setup ("+AxaptaReturn+").","An error occured");
 			}
+			Wait.Close();
+			Application.Run(new MainForm(args));
 		}
 		/// <summary>
 		/// Returns true only when the instance's Setup registry key exists.
