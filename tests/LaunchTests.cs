@@ -109,9 +109,9 @@ namespace Launch.Tests
 				Assert.Single(Run(() => Assert.False(MainForm.InstallAxapta(folder))));
 				File.WriteAllText(Path.Combine(folder, "Setup", "setup.exe"), "#!/bin/sh\nexit 3\n");
 				Process.Start("chmod", "+x " + Path.Combine(folder, "Setup", "setup.exe")).WaitForExit();
-				Assert.False(MainForm.InstallAxapta(folder));
+				Assert.Empty(Run(() => Assert.False(MainForm.InstallAxapta(folder))));
 				Assert.Equal("3", typeof(MainForm).GetField("AxaptaReturn", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
-				Assert.True(MainForm.InstallAxapta(Application.StartupPath));
+				Assert.Empty(Run(() => Assert.True(MainForm.InstallAxapta(Application.StartupPath))));
 			}
 			finally
 			{
@@ -125,7 +125,7 @@ namespace Launch.Tests
 			Remove("LAUNCHTEST");
 			try
 			{
-				Assert.True(MainForm.InstallMSDEInstance("LAUNCHTEST", "<SA_PASSWORD>"));
+				Assert.Empty(Run(() => Assert.True(MainForm.InstallMSDEInstance("LAUNCHTEST", "<SA_PASSWORD>"))));
 				Assert.True((bool)Call("CheckForMSDE", "LAUNCHTEST"));
 				Assert.Contains(ServiceController.GetServices(), service => service.ServiceName == "MSSQL$LAUNCHTEST" && service.Status == ServiceControllerStatus.Running);
 				Assert.False(MainForm.InstallMSDEInstance("LAUNCHTEST", "<SA_PASSWORD>"));
@@ -133,7 +133,7 @@ namespace Launch.Tests
 				Assert.EndsWith("Could not create database.", Run(() => Assert.False(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))).Single());
 				foreach (string file in new[] { "AXDB_Data.MDF", "AXDB_Log.LDF" })
 					File.WriteAllText(Path.Combine(DataRoot("LAUNCHTEST"), "Data", file), "");
-				Assert.True(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"));
+				Assert.Empty(Run(() => Assert.True(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))));
 				Assert.Contains("already exists", Run(() => Assert.False(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))).Single());
 				StopService("LAUNCHTEST");
 				Assert.EndsWith("Could not connect to database server.", Run(() => Assert.False(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))).Single());
