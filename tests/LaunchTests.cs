@@ -100,7 +100,7 @@ namespace Launch.Tests
 		}
 
 		[Fact]
-		public void InstallAxaptaRunsTheSetupOfTheFolder()
+		public void ProductInstallerRunsTheSetupOfTheFolder()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "launchsetup");
 			Directory.CreateDirectory(Path.Combine(folder, "Setup"));

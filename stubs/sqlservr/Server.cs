@@ -1,4 +1,4 @@
-// Stand-in for the database engine's service (sqlservr.exe -s<instance>): answers the SQL Server Browser
+// Stand-in for the database engine's service (sqlservr.exe -s<instance>): answers instance lookups
 // on UDP 127.0.0.1:1434 for its instance and speaks just enough TDS on a free TCP port to log in as sa
 // and run sp_attach_db, which records the database as attached in the instance's data root.
 using System;
