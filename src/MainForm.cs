@@ -147,6 +147,7 @@ namespace Launch
 				{
 					return false;
 				}
+				regSetupSubkey.Close();
 			}
 			catch (Exception e)
 			{
@@ -165,6 +166,7 @@ namespace Launch
 				// Throws if the instance's Setup key or its SQLDataRoot value is missing; the
 				// outer catch turns that into a message and false.
 				string strSQLDataPath=regSetupSubkey.GetValue("SQLDataRoot").ToString();
+				regSetupSubkey.Close();
 				string strPathToAxapta = System.Windows.Forms.Application.StartupPath + "\\Setup\\Data";
 				DirectoryInfo dirSQLDataPath = new DirectoryInfo(strSQLDataPath);
 				// If the data root from the registry does not exist, nothing is copied and the
@@ -188,6 +190,7 @@ namespace Launch
 					}
 					catch(System.SystemException exc)
 					{
+						StartMSDEInstance(InstanceName);
 						System.Windows.Forms.MessageBox.Show(exc.Message + "\n\nCould not copy database.", "An error occured");
 						return false;
 					}					
@@ -210,6 +213,7 @@ namespace Launch
 				// Paths must match those CopyDatabase writes, since sp_attach_db opens the files
 				// from the server's data folder.
 				string strSQLDataPath = regSetupSubkey.GetValue("SQLDataRoot").ToString();
+				regSetupSubkey.Close();
 				string MDFPath=strSQLDataPath + "\\Data\\AXDB_Data.mdf";
 				string LDFPath=strSQLDataPath +"\\Data\\AXDB_Log.ldf";
 				// Connects to master because attaching a database is done from there; sa with SQL
@@ -235,10 +239,10 @@ namespace Launch
 				}
 				catch (System.SystemException exc)
 				{
+					SqlConnection1.Close();
 					System.Windows.Forms.MessageBox.Show(exc.Message + "\n\nCould not create database.", "An error occured");
 					return false;
 				}	
-				// The connection is closed only on success; the early returns above leave it open.
 				cmd.Connection.Close();
 			}
 			catch (Exception e)
@@ -322,10 +326,9 @@ namespace Launch
 			try
 			{
 				System.Diagnostics.Process[] arrProcesses = System.Diagnostics.Process.GetProcessesByName(ProcessName);
-				// Exactly one match counts as running; zero or two or more matches return false,
-				// so the polling loop in LaunchMSDESetup stops when none is left or when several
-				// share the name.
-				if(arrProcesses.Length == 1)
+				// Any match counts as running, so the polling loop in LaunchMSDESetup stops only
+				// when no process of the name is left.
+				if(arrProcesses.Length >= 1)
 					return true;
 				else
 					return false;
@@ -352,8 +355,8 @@ namespace Launch
 				p.Start();
 				Thread.Sleep(5000);
 				// setup.exe may hand off to other processes named "setup", so this polls by name
-				// rather than trusting p.WaitForExit; the loop ends only when the count of such
-				// processes is not exactly one.
+				// rather than trusting p.WaitForExit; the loop ends only when no such process is
+				// left.
 				while(IsProcessRunning("setup") == true)
 					Thread.Sleep(5000);
 				// ExitCode is read only after the name-based wait; Main shows a restart message

@@ -81,11 +81,11 @@ namespace Launch.Tests
 		}
 
 		[Fact]
-		public void IsProcessRunningCountsOneProcessOfTheName()
+		public void IsProcessRunningCountsEveryProcessOfTheName()
 		{
 			string program = Path.Combine(Path.GetTempPath(), "launchsleep");
 			File.Copy("/bin/sleep", program, true);
-			Process process = Process.Start(program, "60");
+			Process[] processes = { Process.Start(program, "60"), Process.Start(program, "60") };
 			try
 			{
 				Assert.True(MainForm.IsProcessRunning("launchsleep"));
@@ -93,8 +93,11 @@ namespace Launch.Tests
 			}
 			finally
 			{
-				process.Kill();
-				process.WaitForExit();
+				foreach (Process process in processes)
+				{
+					process.Kill();
+					process.WaitForExit();
+				}
 				File.Delete(program);
 			}
 		}
@@ -136,6 +139,7 @@ namespace Launch.Tests
 				Assert.Empty(Run(() => Assert.True(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))));
 				Assert.Contains("already exists", Run(() => Assert.False(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))).Single());
 				StopService("LAUNCHTEST");
+				System.Data.SqlClient.SqlConnection.ClearAllPools();
 				Assert.EndsWith("Could not connect to database server.", Run(() => Assert.False(MainForm.AttachDatabase("LAUNCHTEST", "TESTDB"))).Single());
 			}
 			finally
